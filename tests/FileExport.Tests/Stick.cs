@@ -30,10 +30,16 @@ namespace FileExport.Tests
             }
         }
 
+        /// <summary>
+        /// Unplugs the stick, if it is still plugged.
+        /// </summary>
         public void Dispose()
         {
-            Run("umount", Path);
-            Directory.Delete(Path);
+            if (Directory.Exists(Path))
+            {
+                Run("umount", Path);
+                Directory.Delete(Path);
+            }
         }
     }
 }

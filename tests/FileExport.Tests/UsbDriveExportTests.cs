@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -9,7 +10,7 @@ using Xunit;
 namespace FileExport.Tests
 {
     /// <summary>
-    /// Jobs 7 and 8: export to a USB drive and drive information, on USB stick stand-ins.
+    /// Jobs 7 to 9: export to a USB drive, drive information, plug and unplug, on USB stick stand-ins.
     /// </summary>
     [Collection("USB sticks")]
     public class UsbDriveExportTests : IDisposable
@@ -94,6 +95,49 @@ namespace FileExport.Tests
                 Assert.Equal(refStick.Path, DrivesManager.GetDrive(refStick.Path).Name);
                 Assert.Equal(refStick.Path + "_" + 3 * MegaByte + "_" + 4 * MegaByte, DrivesManager.GetDriveId(refInfo));
                 Assert.Equal(DrivesManager.GetDriveId(refInfo), refDrive.GetId());
+            }
+        }
+
+        [Fact]
+        public void PluggingAndUnpluggingSticksUpdatesTheDrives()
+        {
+            using (Stick refFirst = new Stick(4))
+            {
+                USBDriveExport refExport = new USBDriveExport();
+                BlockingCollection<string> lstEvents = new BlockingCollection<string>();
+                refExport.USBDrivePlugged += (sender, args) => lstEvents.Add("plugged " + args.USBDriveName + " " + args.USBDriveCapacity);
+                refExport.USBDriveUnplugged += (sender, args) => lstEvents.Add("unplugged " + args.USBDriveName);
+                refExport.NoUSBDriveDetected += (sender, args) => lstEvents.Add("no drive");
+                refExport.PropertyChanged += (sender, args) =>
+                {
+                    if (args.PropertyName == "SelectedDrive")
+                    {
+                        lstEvents.Add("selected " + (refExport.SelectedDrive == null ? "none" : refExport.SelectedDrive.Name));
+                    }
+                };
+
+                using (Stick refPlugged = new Stick(8))
+                {
+                    ExpectEvents(lstEvents, "plugged " + refPlugged.Path + " " + 8 * MegaByte, "selected " + refPlugged.Path);
+                    Assert.Equal(new[] { refFirst.Path, refPlugged.Path }, refExport.USBDrives.Select(drive => drive.Name));
+
+                    refPlugged.Dispose();
+                    ExpectEvents(lstEvents, "unplugged " + refPlugged.Path, "selected " + refFirst.Path);
+                }
+
+                refFirst.Dispose();
+                ExpectEvents(lstEvents, "no drive", "unplugged " + refFirst.Path, "selected none");
+                Assert.Empty(refExport.USBDrives);
+            }
+        }
+
+        private static void ExpectEvents(BlockingCollection<string> events, params string[] expected)
+        {
+            foreach (string refExpected in expected)
+            {
+                string refActual;
+                Assert.True(events.TryTake(out refActual, FolderExportTests.Timeout), "missing: " + refExpected);
+                Assert.Equal(refExpected, refActual);
             }
         }
     }
