@@ -129,7 +129,7 @@ namespace FileExport.Tests
         [Fact]
         public void CancelDuringADownloadLeavesNoFile()
         {
-            using (TestHttpServer refServer = new TestHttpServer(new Dictionary<string, byte[]> { { "/slow.bin", new byte[200 * 1024] } }, 20))
+            using (TestHttpServer refServer = TestHttpServer.StartSlow())
             {
                 FileExport refExport = new FileExport { Folder = Output };
                 ManualResetEventSlim refStarted = new ManualResetEventSlim();
@@ -173,7 +173,7 @@ namespace FileExport.Tests
         [Fact]
         public void SecondExportIsRefusedWhileOneRuns()
         {
-            using (TestHttpServer refServer = new TestHttpServer(new Dictionary<string, byte[]> { { "/slow.bin", new byte[200 * 1024] } }, 20))
+            using (TestHttpServer refServer = TestHttpServer.StartSlow())
             {
                 FileExport refExport = new FileExport { Folder = Output };
                 ManualResetEventSlim refCancelled = new ManualResetEventSlim();

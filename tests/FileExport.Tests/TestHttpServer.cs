@@ -45,6 +45,14 @@ namespace FileExport.Tests
             new Thread(Serve) { IsBackground = true }.Start();
         }
 
+        /// <summary>
+        /// Starts a server that sends "/slow.bin" (200 KiB) in about four seconds, for exports still running.
+        /// </summary>
+        public static TestHttpServer StartSlow()
+        {
+            return new TestHttpServer(new Dictionary<string, byte[]> { { "/slow.bin", new byte[200 * 1024] } }, 20);
+        }
+
         private void Serve()
         {
             while (true)

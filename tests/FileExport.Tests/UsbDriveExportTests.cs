@@ -34,7 +34,7 @@ namespace FileExport.Tests
         {
             using (Stick refFirst = new Stick(4))
             using (Stick refSecond = new Stick(4))
-            using (TestHttpServer refServer = new TestHttpServer(new Dictionary<string, byte[]> { { "/slow.bin", new byte[200 * 1024] } }, 20))
+            using (TestHttpServer refServer = TestHttpServer.StartSlow())
             {
                 USBDriveExport refExport = new USBDriveExport { Folder = "export" };
                 Assert.Equal(new[] { refFirst.Path, refSecond.Path }, refExport.USBDrives.Select(drive => drive.Name));
