@@ -16,26 +16,29 @@ namespace FileExport
 
         public static string GetErrorMessage(ErrorType error, Dictionary<String, Object> arguments, Exception ex)
         {
-            if (ErrorMessages.Count == 0)
+            lock (ErrorMessages)
             {
-                ErrorMessages[ErrorType.Error_000] = "An error occured.";
-                ErrorMessages[ErrorType.Error_001] = "Copying already in progress.";
-                ErrorMessages[ErrorType.Error_002] = "Destination folder is not specified.";
-                ErrorMessages[ErrorType.Error_003] = "Unable to create destination folder.";
-                ErrorMessages[ErrorType.Error_004] = "Destination folder does not exist.";
-                ErrorMessages[ErrorType.Error_005] = "USB drive removed during copy.";
-                ErrorMessages[ErrorType.Error_006] = "Insufficient access rights for destination folder.";
-                ErrorMessages[ErrorType.Error_007] = "Network connection lost.";
-                ErrorMessages[ErrorType.Error_008] = "Download failed.";
-                ErrorMessages[ErrorType.Error_009] = "Copy process failed.";
-                ErrorMessages[ErrorType.Error_010] = "Unable to delete file.";
-                ErrorMessages[ErrorType.Error_011] = "No USB drive is specified.";
-                ErrorMessages[ErrorType.Error_012] = "Selected USB drive is not ready.";
-                ErrorMessages[ErrorType.Error_013] = "Targeted USB drive is full.";
-            }
+                if (ErrorMessages.Count == 0)
+                {
+                    ErrorMessages[ErrorType.Error_000] = "An error occured.";
+                    ErrorMessages[ErrorType.Error_001] = "Copying already in progress.";
+                    ErrorMessages[ErrorType.Error_002] = "Destination folder is not specified.";
+                    ErrorMessages[ErrorType.Error_003] = "Unable to create destination folder.";
+                    ErrorMessages[ErrorType.Error_004] = "Destination folder does not exist.";
+                    ErrorMessages[ErrorType.Error_005] = "USB drive removed during copy.";
+                    ErrorMessages[ErrorType.Error_006] = "Insufficient access rights for destination folder.";
+                    ErrorMessages[ErrorType.Error_007] = "Network connection lost.";
+                    ErrorMessages[ErrorType.Error_008] = "Download failed.";
+                    ErrorMessages[ErrorType.Error_009] = "Copy process failed.";
+                    ErrorMessages[ErrorType.Error_010] = "Unable to delete file.";
+                    ErrorMessages[ErrorType.Error_011] = "No USB drive is specified.";
+                    ErrorMessages[ErrorType.Error_012] = "Selected USB drive is not ready.";
+                    ErrorMessages[ErrorType.Error_013] = "Targeted USB drive is full.";
+                }
 
-            string tMessage;
-            return ErrorMessages.TryGetValue(error, out tMessage) ? tMessage : error.ToString();
+                string tMessage;
+                return ErrorMessages.TryGetValue(error, out tMessage) ? tMessage : error.ToString();
+            }
         }
 
         #endregion
