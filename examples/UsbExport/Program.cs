@@ -32,7 +32,7 @@ namespace UsbExport
             refExport.CopyProgressionChanged += (sender, e) => Console.WriteLine("Progress: {0}%", refExport.CopyProgression);
             refExport.USBDrivePlugged += (sender, e) => Console.WriteLine("USB drive plugged: {0}", e.USBDriveName);
             refExport.USBDriveUnplugged += (sender, e) => Console.WriteLine("USB drive unplugged: {0}", e.USBDriveName);
-            refExport.ExportFailed += (sender, e) => Console.WriteLine("Error: {0}", e.Message);
+            refExport.ExportFailed += (sender, e) => { Console.WriteLine("Error: {0}", e.Message); refResult = "failed"; refDone.Set(); };
             refExport.ExportCompleted += (sender, e) => { refResult = "completed"; refDone.Set(); };
             refExport.ExportCancelled += (sender, e) => { refResult = "cancelled"; refDone.Set(); };
 
@@ -50,7 +50,7 @@ namespace UsbExport
             }
             refDone.Wait();
             Console.WriteLine("Export {0} into {1}", refResult, Path.Combine(refExport.SelectedDrive.RootDirectory.FullName, refExport.Folder));
-            return 0;
+            return refResult == "failed" ? 1 : 0;
         }
     }
 }

@@ -182,15 +182,15 @@ namespace FileExport
 
         protected void RaiseExportFailed(ErrorType error, Exception ex)
         {
+            string tMessage = GetErrorMessage(error, null, ex);
             if (ExportFailed != null)
             {
-                string tMessage = GetErrorMessage(error, null, ex);
                 ExportFailed(this, new ExportFailedEventArgs() { Message = tMessage });
-                RaiseErrorTrigger(error, tMessage);
-                if (error != ErrorType.Error_001)
-                {
-                    m_bErrorOccurred = true;
-                }
+            }
+            RaiseErrorTrigger(error, tMessage);
+            if (error != ErrorType.Error_001)
+            {
+                m_bErrorOccurred = true;
             }
         }
         protected virtual void RaiseErrorTrigger(ErrorType error, string message)

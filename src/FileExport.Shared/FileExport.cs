@@ -218,7 +218,7 @@ namespace FileExport
 
             m_bCancelRequired = false;
 
-            if (m_bCancelling)
+            if (m_bCancelling || m_bErrorOccurred)
             {
                 m_bCancelling = false;
                 if (!m_bErrorOccurred)
@@ -248,9 +248,9 @@ namespace FileExport
                     m_lstCurrentFileCopiers.Remove(fileCopier);
                 }
 
-                Interlocked.Decrement(ref m_nTotalFilesToCopy);
-
                 RaiseExportFailed(args.ErrorType, args.Exception);
+
+                Interlocked.Decrement(ref m_nTotalFilesToCopy);
             }
         }
 

@@ -159,14 +159,19 @@ namespace FileExport.Tests
             List<string> lstNoFolder = RecordErrors(refNoFolder);
             List<string> lstUnderAFile = RecordErrors(refUnderAFile);
             List<string> lstNotCreated = RecordErrors(refNotCreated);
+            FileExport refUnheard = new FileExport();
+            string refUnheardError = null;
+            refUnheard.DestinationFolderError += (sender, args) => refUnheardError = args.Message;
 
             Assert.False(refNoFolder.Export(new List<object> { new Uri(refFile) }));
             Assert.False(refUnderAFile.Export(new List<object> { new Uri(refFile) }));
             Assert.False(refNotCreated.Export(new List<object> { new Uri(refFile) }));
+            Assert.False(refUnheard.Export(new List<object> { new Uri(refFile) }));
 
             Assert.Equal(Expected("DestinationFolderError", ErrorType.Error_002), lstNoFolder);
             Assert.Equal(Expected("DestinationFolderError", ErrorType.Error_003), lstUnderAFile);
             Assert.Equal(Expected("DestinationFolderError", ErrorType.Error_004), lstNotCreated);
+            Assert.Equal(FileExport.GetErrorMessage(ErrorType.Error_002, null, null), refUnheardError);
             Assert.False(Directory.Exists(Output));
         }
 
@@ -190,14 +195,31 @@ namespace FileExport.Tests
         }
 
         [Fact]
-        public void MissingSourceIsReported()
+        public void FailedCopiesAreReportedAndNotCompleted()
         {
-            FileExport refExport = new FileExport { Folder = Output };
-            List<string> lstErrors = RecordErrors(refExport);
+            TestHttpServer refServer = new TestHttpServer(new Dictionary<string, byte[]>(), 0);
+            refServer.Dispose();   // nothing answers: the download fails
+            Uri refMissing = new Uri(Path.Combine(m_refRoot, "missing.txt"));
+            FileExport refFile = new FileExport { Folder = Output };
+            FileExport refDownload = new FileExport { Folder = Output };
+            FileExport refUnheard = new FileExport { Folder = Output };
+            List<string> lstFile = RecordErrors(refFile);
+            List<string> lstDownload = RecordErrors(refDownload);
+            int nCompleted = 0;
+            foreach (FileExport refExport in new[] { refFile, refDownload, refUnheard })
+            {
+                refExport.ExportCompleted += (sender, args) => Interlocked.Increment(ref nCompleted);
+            }
 
-            ExportAndWait(refExport, new Uri(Path.Combine(m_refRoot, "missing.txt")));
+            Assert.True(refFile.Export(new List<object> { refMissing }));
+            Assert.True(refDownload.Export(new List<object> { new Uri(refServer.BaseUrl + "missing.bin") }));
+            Assert.True(refUnheard.Export(new List<object> { refMissing }));
 
-            Assert.Equal(Expected(null, ErrorType.Error_000), lstErrors);
+            Assert.True(SpinWait.SpinUntil(() => lstFile.Count > 0 && lstDownload.Count > 0, Timeout), "ExportFailed was not raised");
+            Thread.Sleep(500);
+            Assert.Equal(0, nCompleted);
+            Assert.Equal(Expected(null, ErrorType.Error_000), lstFile);
+            Assert.Equal(Expected(null, ErrorType.Error_008), lstDownload);
             Assert.Empty(Directory.GetFiles(Output));
         }
 
