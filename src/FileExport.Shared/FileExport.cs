@@ -65,6 +65,7 @@ namespace FileExport
             }
 
             m_bErrorOccurred = false;
+            m_bCancelRequired = false;
 
             DirectoryInfo diOutput = CheckFolder();
             if (diOutput == null)

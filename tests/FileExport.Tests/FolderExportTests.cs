@@ -99,6 +99,7 @@ namespace FileExport.Tests
             using (TestHttpServer refServer = new TestHttpServer(new Dictionary<string, byte[]> { { "/dir/my%20file.bin", arrFirst }, { "/a%2Fb.txt", arrSecond } }, 0))
             {
                 FileExport refExport = new FileExport { Folder = Output };
+                refExport.CancelExport();   // while no export runs: it does not cancel the next one
 
                 ExportAndWait(refExport, new Uri(refServer.BaseUrl + "dir/my%20file.bin"), new Uri(refServer.BaseUrl + "a%2Fb.txt"));
 
