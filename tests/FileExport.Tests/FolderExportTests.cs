@@ -225,6 +225,22 @@ namespace FileExport.Tests
         }
 
         [Fact]
+        public void CopierCopiesAStreamGivenAfterCopy()
+        {
+            string refDestination = Path.Combine(m_refRoot, "copy.bin");
+            CustomFileCopier refCopier = new CustomFileCopier(new Uri(refDestination), refDestination, false);
+            List<string> lstEvents = new List<string>();
+            refCopier.Completed += (sender, args) => lstEvents.Add("completed");
+            refCopier.Failed += (sender, args) => lstEvents.Add("failed " + args.ErrorType);
+
+            refCopier.Copy();
+            refCopier.InputStream = new MemoryStream(new byte[] { 1, 2, 3 });
+
+            Assert.Equal(new[] { "completed" }, lstEvents);
+            Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(refDestination));
+        }
+
+        [Fact]
         public void CleanFolderDeletesTheFiles()
         {
             FileExport refExport = new FileExport { Folder = Output };

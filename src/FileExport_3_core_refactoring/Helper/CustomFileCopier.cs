@@ -69,6 +69,7 @@ namespace FileExport.Helper
 		{
 			if (m_bCopyRequired == true)
 			{
+                m_bCopyRequired = false;
                 using (refNewValue)
                 {
                     Copy(refNewValue, this.DestinationPath);
