@@ -11,7 +11,7 @@ namespace FileExport
     /// Export job representing an USB drive target.
     /// </summary>
     /// <seealso cref="FileExport.FileExport"/>
-    public class USBDriveExport : FileExport
+    public class USBDriveExport : FileExport, IDisposable
     {
         #region Properties
 
@@ -238,6 +238,15 @@ namespace FileExport
             // Release already discovered removable drives
             USBDrives.Clear();
             USBDrives = null;
+        }
+
+        /// <summary>
+        /// Stops watching changes on removable drives, which keeps this instance alive until then.
+        /// </summary>
+        public void Dispose()
+        {
+            DrivesManager.Instance.RemoveUsbDriveWatcher(OnUSBDrivePluggedHandler, OnUSBDriveUnpluggedHandler);
+            GC.SuppressFinalize(this);
         }
 
         /// <summary>

@@ -3,7 +3,8 @@
 // notes the removable drives when started (DriveInfo, DriveType.Removable), then every
 // WithinInterval of its query raises EventArrived for each removable drive that appeared
 // (__InstanceCreationEvent) or went away (__InstanceDeletionEvent) since its last look,
-// with a TargetInstance property holding a Win32_DiskDrive whose InterfaceType is "USB".
+// with a TargetInstance property holding a Win32_DiskDrive whose InterfaceType is "USB",
+// until it is stopped or disposed.
 // On Windows the real System.Management package is used instead.
 using System.Collections.Generic;
 using System.IO;
@@ -92,6 +93,7 @@ namespace System.Management
 
         private readonly WqlEventQuery m_refQuery;
         private List<string> m_lstDrives;
+        private readonly ManualResetEventSlim m_refStopped = new ManualResetEventSlim();
 
         #endregion
 
@@ -118,9 +120,8 @@ namespace System.Management
 
         private void Watch()
         {
-            while (true)
+            while (!m_refStopped.Wait(m_refQuery.WithinInterval))
             {
-                Thread.Sleep(m_refQuery.WithinInterval);
                 List<string> lstDrives = GetRemovableDrives();
                 foreach (string refDrive in lstDrives.Except(m_lstDrives))
                 {
@@ -132,6 +133,22 @@ namespace System.Management
                 }
                 m_lstDrives = lstDrives;
             }
+        }
+
+        /// <summary>
+        /// Stops watching the drives.
+        /// </summary>
+        public void Stop()
+        {
+            m_refStopped.Set();
+        }
+
+        /// <summary>
+        /// Releases the watcher: it stops watching the drives.
+        /// </summary>
+        public void Dispose()
+        {
+            Stop();
         }
 
         private void Raise(string eventClassName)

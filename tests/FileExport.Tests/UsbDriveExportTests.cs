@@ -35,8 +35,8 @@ namespace FileExport.Tests
             using (Stick refFirst = new Stick(4))
             using (Stick refSecond = new Stick(4))
             using (TestHttpServer refServer = TestHttpServer.StartSlow())
+            using (USBDriveExport refExport = new USBDriveExport { Folder = "export" })
             {
-                USBDriveExport refExport = new USBDriveExport { Folder = "export" };
                 Assert.Equal(new[] { refFirst.Path, refSecond.Path }, refExport.USBDrives.Select(drive => drive.Name));
                 Assert.Equal(refSecond.Path, refExport.SelectedDrive.Name);
 
@@ -57,23 +57,25 @@ namespace FileExport.Tests
         [Fact]
         public void ExportFailsWithNoStick()
         {
-            USBDriveExport refExport = new USBDriveExport { Folder = "export" };
-            List<string> lstErrors = new List<string>();
-            refExport.ExportFailed += (sender, args) => lstErrors.Add(args.Message);
-            refExport.DestinationFolderError += (sender, args) => lstErrors.Add(args.Message);
+            using (USBDriveExport refExport = new USBDriveExport { Folder = "export" })
+            {
+                List<string> lstErrors = new List<string>();
+                refExport.ExportFailed += (sender, args) => lstErrors.Add(args.Message);
+                refExport.DestinationFolderError += (sender, args) => lstErrors.Add(args.Message);
 
-            Assert.False(refExport.Export(new List<object> { new Uri(m_refSource) }));
+                Assert.False(refExport.Export(new List<object> { new Uri(m_refSource) }));
 
-            Assert.Null(refExport.SelectedDrive);
-            Assert.Equal(new[] { "No USB drive is specified.", "No USB drive is specified." }, lstErrors);
+                Assert.Null(refExport.SelectedDrive);
+                Assert.Equal(new[] { "No USB drive is specified.", "No USB drive is specified." }, lstErrors);
+            }
         }
 
         [Fact]
         public void DriveInformationFollowsTheStick()
         {
             using (Stick refStick = new Stick(4))
+            using (USBDriveExport refExport = new USBDriveExport { Folder = "export" })
             {
-                USBDriveExport refExport = new USBDriveExport { Folder = "export" };
                 DriveInformation refDrive = refExport.SelectedDrive;
                 List<string> lstChanged = new List<string>();
                 refDrive.PropertyChanged += (sender, args) => { lock (lstChanged) { lstChanged.Add(args.PropertyName); } };
@@ -102,8 +104,8 @@ namespace FileExport.Tests
         public void PluggingAndUnpluggingSticksUpdatesTheDrives()
         {
             using (Stick refFirst = new Stick(4))
+            using (USBDriveExport refExport = new USBDriveExport())
             {
-                USBDriveExport refExport = new USBDriveExport();
                 BlockingCollection<string> lstEvents = new BlockingCollection<string>();
                 refExport.USBDrivePlugged += (sender, args) => lstEvents.Add("plugged " + args.USBDriveName + " " + args.USBDriveCapacity);
                 refExport.USBDriveUnplugged += (sender, args) => lstEvents.Add("unplugged " + args.USBDriveName);
@@ -116,6 +118,7 @@ namespace FileExport.Tests
                     }
                 };
 
+                Thread.Sleep(500);   // the watcher starts on a thread of its own
                 using (Stick refPlugged = new Stick(8))
                 {
                     ExpectEvents(lstEvents, "plugged " + refPlugged.Path + " " + 8 * MegaByte, "selected " + refPlugged.Path);
@@ -129,6 +132,34 @@ namespace FileExport.Tests
                 ExpectEvents(lstEvents, "no drive", "unplugged " + refFirst.Path, "selected none");
                 Assert.Empty(refExport.USBDrives);
             }
+        }
+
+        [Fact]
+        public void DisposedExportsStopWatchingAndTheWatcherStartsAnew()
+        {
+            USBDriveExport refDisposed = new USBDriveExport();
+            bool bHeardByDisposed = false;
+            refDisposed.USBDrivePlugged += (sender, args) => bHeardByDisposed = true;
+            refDisposed.Dispose();
+            int nPlugged = 0;
+            EventHandler refHandler = (sender, args) => Interlocked.Increment(ref nPlugged);
+            DrivesManager.Instance.AddUsbDriveWatcher(refHandler, null);
+            try
+            {
+                Thread.Sleep(500);
+                using (new Stick(4))
+                {
+                    Assert.True(SpinWait.SpinUntil(() => nPlugged > 0, FolderExportTests.Timeout), "the plug was not seen");
+                    Thread.Sleep(4000);   // longer than the 3 s within which a second watcher would see it
+                }
+            }
+            finally
+            {
+                DrivesManager.Instance.RemoveUsbDriveWatcher(refHandler, null);
+            }
+
+            Assert.Equal(1, nPlugged);
+            Assert.False(bHeardByDisposed);
         }
 
         private static void ExpectEvents(BlockingCollection<string> events, params string[] expected)

@@ -114,8 +114,14 @@ namespace FileExport.Helper
         {
             if (m_refUsbWatcherThread != null && m_refUsbWatcherThread.IsAlive == true)
             {
-                m_refUsbWatcherThread.Abort();
+                m_refUsbWatcherThread.Join();
                 m_refUsbWatcherThread = null;
+            }
+            if (m_refUsbWatcher != null)
+            {
+                m_refUsbWatcher.Stop();
+                m_refUsbWatcher.Dispose();
+                m_refUsbWatcher = null;
             }
         }
 
