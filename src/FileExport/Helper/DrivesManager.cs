@@ -167,7 +167,7 @@ namespace FileExport.Helper
 
             if (bIsUsbPlugged != null)
             {
-                if ((bool)bIsUsbPlugged == true)
+                if (bIsUsbPlugged == true)
                     RaiseUsbDrivePlugged();
                 else
                     RaiseUsbDriveUnplugged();
@@ -183,12 +183,9 @@ namespace FileExport.Helper
         {
             try
             {
-                List<DriveInfo> list =
-                    DriveInfo.GetDrives().
+                return DriveInfo.GetDrives().
                     Where(drive => drive.DriveType == driveType && drive.IsReady == true).
                     ToList();
-
-                return list;
             }
             catch (Exception)
             {
@@ -208,9 +205,8 @@ namespace FileExport.Helper
         {
             try
             {
-                DriveInfo driveInfo = DriveInfo.GetDrives().
+                return DriveInfo.GetDrives().
                     FirstOrDefault(info => info.RootDirectory.FullName == rootDirectory);
-                return driveInfo;
             }
             catch (Exception)
             {
